@@ -1,0 +1,140 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace CloudLabelPrinter.App.Services;
+
+/// <summary>
+/// Holds PDFium process-wide; every call into the native library goes through Gate because the
+/// engine is initialised once and shared by all callers.
+/// </summary>
+internal static class PdfiumRasterizer
+{
+    private const int BitmapFormatBgra = 4;
+    private const int RenderAnnot = 1;
+    private const int RenderPrinting = 1 << 11;
+
+    private static readonly object Gate = new();
+    private static bool _initialized;
+
+    public static SizeF GetPageSizePoints(byte[] pdf, int page = 0)
+    {
+        // EnsureLoaded and the document open/close both run under the lock, so two threads never
+        // initialise or use PDFium at the same time.
+        lock (Gate)
+        {
+            EnsureLoaded();
+            var document = OpenDocument(pdf);
+            try
+            {
+                // A zero return, or a non-positive width or height, counts as unreadable; the size
+                // is in PDF points, so an A4 page gives about 595 x 842.
+                if (Native.FPDF_GetPageSizeByIndex(document, page, out var width, out var height) == 0
+                    || width <= 0 || height <= 0)
+                    throw new InvalidOperationException("无法读取 PDF 页面尺寸。");
+                return new SizeF((float)width, (float)height);
+            }
+            finally
+            {
+                // The document handle is closed even when the size check throws, so a bad page
+                // index does not leak native memory.
+                Native.FPDF_CloseDocument(document);
+            }
+        }
+    }
+
+    private static nint OpenDocument(byte[] pdf)
+    {
+        // No password is passed, so an encrypted label comes back as a zero handle and fails here.
+        var document = Native.FPDF_LoadMemDocument(pdf, pdf.Length, null);
+        if (document == nint.Zero)
+            throw new InvalidOperationException("无法打开电子面单 PDF。");
+        return document;
+    }
+
+    private static void EnsureLoaded()
+    {
+        // Only read and written inside Gate, which is why a plain bool is enough.
+        if (_initialized) return;
+
+        var path = Path.Combine(AppContext.BaseDirectory, "pdfium.dll");
+        if (!File.Exists(path))
+            throw new DllNotFoundException("未找到 pdfium.dll，请重新安装打印助手。");
+
+        try
+        {
+            // Maps the "pdfium" import name to the copy beside the executable, so a pdfium.dll
+            // found elsewhere on the search path is not picked up.
+            NativeLibrary.SetDllImportResolver(typeof(PdfiumRasterizer).Assembly, (name, _, _) =>
+            {
+                if (name.Equals("pdfium", StringComparison.OrdinalIgnoreCase)
+                    || name.Equals("pdfium.dll", StringComparison.OrdinalIgnoreCase))
+                {
+                    var explicitPath = Path.Combine(AppContext.BaseDirectory, "pdfium.dll");
+                    if (NativeLibrary.TryLoad(explicitPath, out var img))
+                        return img;
+                }
+                // Returning zero hands resolution back to the runtime's default probing for any
+                // other library.
+                return nint.Zero;
+            });
+        }
+        catch (InvalidOperationException)
+        {
+            // 首次真正 DllImport 前已解析过库名，改为显式二次加载作为保险。
+        }
+
+        // Loading the file by full path here surfaces a missing runtime dependency as a clear
+        // error before the first native call.
+        if (!NativeLibrary.TryLoad(path, out var lib))
+            throw new DllNotFoundException("无法加载 pdfium.dll，请确认已安装 Visual C++ 运行库。");
+
+        _ = lib;
+        // Runs exactly once per process, and before any document is opened.
+        Native.FPDF_InitLibrary();
+        _initialized = true;
+    }
+
+    private static class Native
+    {
+        private const string Dll = "pdfium";
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void FPDF_InitLibrary();
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern nint FPDF_LoadMemDocument(
+            byte[] data_buf, int size,
+            [MarshalAs(UnmanagedType.LPStr)] string? password);
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void FPDF_CloseDocument(nint document);
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern nint FPDF_LoadPage(nint document, int page_index);
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void FPDF_ClosePage(nint page);
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int FPDF_GetPageSizeByIndex(
+            nint document, int page_index, out double width, out double height);
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern nint FPDFBitmap_CreateEx(
+            int width, int height, int format, nint first_scan, int stride);
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void FPDFBitmap_FillRect(
+            nint bitmap, int left, int top, int width, int height, uint color);
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void FPDF_RenderPageBitmap(
+            nint bitmap, nint page, int start_x, int start_y,
+            int size_x, int size_y, int rotate, int flags);
+
+        [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void FPDFBitmap_Destroy(nint bitmap);
+    }
+}
