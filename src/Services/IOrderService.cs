@@ -7,7 +7,7 @@ namespace CloudLabelPrinter.App.Services;
 
 public interface IOrderService
 {
-    Task<ElectronicWaybill> GetShippingLabelAsync(
+    Task<ElectronicWaybill?> GetShippingLabelAsync(
         string orderNumber,
         CancellationToken cancellationToken = default);
 

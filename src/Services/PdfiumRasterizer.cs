@@ -44,6 +44,57 @@ internal static class PdfiumRasterizer
         }
     }
 
+    /// <summary>
+    /// Renders the first page at the given DPI onto a white 32-bit bitmap; the caller owns the
+    /// returned bitmap.
+    /// </summary>
+    public static Bitmap RenderBitmap(byte[] pdf, int dpi)
+    {
+        lock (Gate)
+        {
+            EnsureLoaded();
+            var document = OpenDocument(pdf);
+            var page = nint.Zero;
+            var pdfBitmap = nint.Zero;
+            Bitmap? bitmap = null;
+            BitmapData? pixels = null;
+            var rendered = false;
+            try
+            {
+                if (Native.FPDF_GetPageSizeByIndex(document, 0, out var width, out var height) == 0
+                    || width <= 0 || height <= 0)
+                    throw new InvalidOperationException("无法读取 PDF 页面尺寸。");
+                page = Native.FPDF_LoadPage(document, 0);
+                if (page == nint.Zero)
+                    throw new InvalidOperationException("无法读取电子面单 PDF 页面。");
+
+                var pixelWidth = Math.Max(1, (int)Math.Round(width / 72d * dpi));
+                var pixelHeight = Math.Max(1, (int)Math.Round(height / 72d * dpi));
+                bitmap = new Bitmap(pixelWidth, pixelHeight, PixelFormat.Format32bppArgb);
+                bitmap.SetResolution(dpi, dpi);
+                // PDFium draws straight into the locked GDI+ pixels; BGRA matches Format32bppArgb.
+                pixels = bitmap.LockBits(new Rectangle(0, 0, pixelWidth, pixelHeight), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+                pdfBitmap = Native.FPDFBitmap_CreateEx(pixelWidth, pixelHeight, BitmapFormatBgra, pixels.Scan0, pixels.Stride);
+                if (pdfBitmap == nint.Zero)
+                    throw new InvalidOperationException("无法创建电子面单渲染画布。");
+                Native.FPDFBitmap_FillRect(pdfBitmap, 0, 0, pixelWidth, pixelHeight, 0xFFFFFFFF);
+                Native.FPDF_RenderPageBitmap(pdfBitmap, page, 0, 0, pixelWidth, pixelHeight, 0, RenderAnnot | RenderPrinting);
+                rendered = true;
+                return bitmap;
+            }
+            finally
+            {
+                // Everything native is released on both paths; the bitmap is kept only when the
+                // render finished.
+                if (pdfBitmap != nint.Zero) Native.FPDFBitmap_Destroy(pdfBitmap);
+                if (pixels is not null) bitmap!.UnlockBits(pixels);
+                if (!rendered) bitmap?.Dispose();
+                if (page != nint.Zero) Native.FPDF_ClosePage(page);
+                Native.FPDF_CloseDocument(document);
+            }
+        }
+    }
+
     private static nint OpenDocument(byte[] pdf)
     {
         // No password is passed, so an encrypted label comes back as a zero handle and fails here.
