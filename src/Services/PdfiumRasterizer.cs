@@ -28,11 +28,7 @@ internal static class PdfiumRasterizer
             var document = OpenDocument(pdf);
             try
             {
-                // A zero return, or a non-positive width or height, counts as unreadable; the size
-                // is in PDF points, so an A4 page gives about 595 x 842.
-                if (Native.FPDF_GetPageSizeByIndex(document, page, out var width, out var height) == 0
-                    || width <= 0 || height <= 0)
-                    throw new InvalidOperationException("无法读取 PDF 页面尺寸。");
+                var (width, height) = ReadPageSize(document, page);
                 return new SizeF((float)width, (float)height);
             }
             finally
@@ -61,9 +57,7 @@ internal static class PdfiumRasterizer
             var rendered = false;
             try
             {
-                if (Native.FPDF_GetPageSizeByIndex(document, 0, out var width, out var height) == 0
-                    || width <= 0 || height <= 0)
-                    throw new InvalidOperationException("无法读取 PDF 页面尺寸。");
+                var (width, height) = ReadPageSize(document, 0);
                 page = Native.FPDF_LoadPage(document, 0);
                 if (page == nint.Zero)
                     throw new InvalidOperationException("无法读取电子面单 PDF 页面。");
@@ -93,6 +87,16 @@ internal static class PdfiumRasterizer
                 Native.FPDF_CloseDocument(document);
             }
         }
+    }
+
+    private static (double Width, double Height) ReadPageSize(nint document, int page)
+    {
+        // A zero return, or a non-positive width or height, counts as unreadable; the size
+        // is in PDF points, so an A4 page gives about 595 x 842.
+        if (Native.FPDF_GetPageSizeByIndex(document, page, out var width, out var height) == 0
+            || width <= 0 || height <= 0)
+            throw new InvalidOperationException("无法读取 PDF 页面尺寸。");
+        return (width, height);
     }
 
     private static nint OpenDocument(byte[] pdf)

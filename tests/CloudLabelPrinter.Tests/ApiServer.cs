@@ -26,9 +26,9 @@ internal sealed class ApiServer : IAsyncDisposable
     /// <summary>Status, content type and body of every reply of a loopback server.</summary>
     public (int Status, string ContentType, string Body) Canned { get; set; }
 
-    public static Task<ApiServer> StartStubAsync(params string[] settings) =>
+    public static Task<ApiServer> StartStubAsync() =>
         new ApiServer(SupplierApi.StubServer.Create(
-            ["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning", .. settings])).StartAsync();
+            ["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"])).StartAsync();
 
     public static Task<ApiServer> StartLoopbackAsync(int status, string body)
     {
