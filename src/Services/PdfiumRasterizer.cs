@@ -25,7 +25,7 @@ internal static class PdfiumRasterizer
         lock (Gate)
         {
             EnsureLoaded();
-            var document = OpenDocument(pdf);
+            var document = OpenDocument(pdf, out var pin);
             try
             {
                 var (width, height) = ReadPageSize(document, page);
@@ -36,6 +36,7 @@ internal static class PdfiumRasterizer
                 // The document handle is closed even when the size check throws, so a bad page
                 // index does not leak native memory.
                 Native.FPDF_CloseDocument(document);
+                pin.Free();
             }
         }
     }
@@ -49,7 +50,7 @@ internal static class PdfiumRasterizer
         lock (Gate)
         {
             EnsureLoaded();
-            var document = OpenDocument(pdf);
+            var document = OpenDocument(pdf, out var pin);
             var page = nint.Zero;
             var pdfBitmap = nint.Zero;
             Bitmap? bitmap = null;
@@ -85,6 +86,7 @@ internal static class PdfiumRasterizer
                 if (!rendered) bitmap?.Dispose();
                 if (page != nint.Zero) Native.FPDF_ClosePage(page);
                 Native.FPDF_CloseDocument(document);
+                pin.Free();
             }
         }
     }
@@ -99,12 +101,18 @@ internal static class PdfiumRasterizer
         return (width, height);
     }
 
-    private static nint OpenDocument(byte[] pdf)
+    private static nint OpenDocument(byte[] pdf, out GCHandle pin)
     {
+        // PDFium reads the buffer until the document is closed, so the array stays pinned until
+        // the caller frees the handle after FPDF_CloseDocument.
+        pin = GCHandle.Alloc(pdf, GCHandleType.Pinned);
         // No password is passed, so an encrypted label comes back as a zero handle and fails here.
         var document = Native.FPDF_LoadMemDocument(pdf, pdf.Length, null);
         if (document == nint.Zero)
+        {
+            pin.Free();
             throw new InvalidOperationException("无法打开电子面单 PDF。");
+        }
         return document;
     }
 
