@@ -104,8 +104,9 @@ internal static class WaybillDocument
     {
         try
         {
-            var (width, height) = GetPageSizePoints(data);
+            // RenderBitmap runs first, so content that is neither PDF nor image gets its own message.
             using var bitmap = RenderBitmap(data, PreviewDpi);
+            var (width, height) = GetPageSizePoints(data);
             return (ToBitmapSource(bitmap), width, height);
         }
         catch (SupplierAuthException)
@@ -236,7 +237,9 @@ internal static class WaybillDocument
 
         try
         {
-            var converted = new WriteableBitmap(image);
+            // Converted to BGRA32 first, so a 24-bit or grayscale image is read as the same
+            // layout as the buffer below.
+            var converted = new WriteableBitmap(new FormatConvertedBitmap(image, PixelFormats.Bgra32, null, 0));
             var width = converted.PixelWidth;
             var height = converted.PixelHeight;
             if (width <= 0 || height <= 0)
