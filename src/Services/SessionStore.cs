@@ -27,8 +27,8 @@ public sealed class SessionStore
         {
             // A missing file is a normal first start, so nothing is deleted.
             if (!File.Exists(_sessionPath)) return SessionLoad.None;
-            await using var stream = File.OpenRead(_sessionPath);
-            var session = await JsonSerializer.DeserializeAsync<StoredSupplierSession>(stream, JsonOptions);
+            // Read whole and closed at once, so ClearAsync below can delete the file on Windows.
+            var session = JsonSerializer.Deserialize<StoredSupplierSession>(await File.ReadAllBytesAsync(_sessionPath), JsonOptions);
             if (session is null || string.IsNullOrWhiteSpace(session.AccessToken))
             {
                 await ClearAsync();
