@@ -50,11 +50,11 @@ public partial class App : Application
                 await _sessionStore.ClearAsync();
                 PromptSessionExpired("登录已失效，请重新登录。");
             }
-            catch
+            catch (Exception ex)
             {
-                // Any other failure also discards the saved session, but silently, and falls
-                // through to the login window.
-                await _sessionStore.ClearAsync();
+                // Any other failure, such as the network being down, keeps the saved session for
+                // the next start, says why, and falls through to the login window.
+                MessageBox.Show("无法恢复上次登录：" + ex.Message, "小鹅面单打印助手", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
