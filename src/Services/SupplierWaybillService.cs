@@ -94,7 +94,7 @@ public sealed class SupplierWaybillService : IOrderService
             pdf = Array.Empty<byte>();
             unavailableReason = string.IsNullOrWhiteSpace(ex.Message) ? "该订单尚未申请电子面单。" : ex.Message;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
             pdf = Array.Empty<byte>();
             unavailableReason = "电子面单获取失败，请检查网络后重试。";
@@ -110,6 +110,10 @@ public sealed class SupplierWaybillService : IOrderService
                 // A successful render overrides the page size taken from the PDF header.
                 widthPoints = rendered.Item2;
                 heightPoints = rendered.Item3;
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
             }
             catch
             {
