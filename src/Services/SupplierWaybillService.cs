@@ -477,8 +477,10 @@ public sealed class SupplierWaybillService : IOrderService
             }
 
             var position = PreviewPosition(file.FileName);
+            // Files without a position each take their own sheet after the numbered ones, in
+            // listed order.
             if (position == int.MaxValue)
-                position = int.MaxValue - ++anon;
+                position = int.MaxValue - files.Count + ++anon;
 
             // A missing key leaves sheet as a default tuple with both sides null. A second front
             // or back at the same position replaces the earlier file.
