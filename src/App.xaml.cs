@@ -177,7 +177,7 @@ public partial class App : Application
             loginWindow.Session.ExpiresAt);
     }
 
-    private void ShowMainWindow(Models.SupplierUser user, string accessToken, DateTimeOffset expiresAt)
+    private void ShowMainWindow(SupplierUser user, string accessToken, DateTimeOffset expiresAt)
     {
         var mainWindow = new MainWindow(user, accessToken, expiresAt);
         // Only a close the user starts, not a window switch, ends the application.
