@@ -106,10 +106,10 @@ public sealed class SupplierWaybillService : IOrderService
             try
             {
                 var rendered = await Task.Run(() => WaybillDocument.RenderPreview(pdf), cancellationToken);
-                waybillImage = rendered.Item1;
+                waybillImage = rendered.Image;
                 // A successful render overrides the page size taken from the PDF header.
-                widthPoints = rendered.Item2;
-                heightPoints = rendered.Item3;
+                widthPoints = rendered.WidthPoints;
+                heightPoints = rendered.HeightPoints;
             }
             catch (OperationCanceledException)
             {
@@ -129,13 +129,13 @@ public sealed class SupplierWaybillService : IOrderService
             tracking = WaybillDocument.TryReadTrackingFromImage(waybillImage);
         var supplierOrderNumber = detail.SupplierOrderNo?.Trim();
         // A non-blank supplier order number is shown in preference to the order number.
-        var orderNumber2 = string.IsNullOrWhiteSpace(supplierOrderNumber) ? detail.OrderNo : supplierOrderNumber;
+        var displayOrderNumber = string.IsNullOrWhiteSpace(supplierOrderNumber) ? detail.OrderNo : supplierOrderNumber;
         var shipmentStatus = shipment?.ShipmentStatus?.Trim();
         var statusCode = string.IsNullOrWhiteSpace(shipmentStatus) ? detail.SupplierAssignmentStatus : shipmentStatus;
         var printHistory = new WaybillPrintResult(
             detail.Id,
             detail.OrderNo,
-            orderNumber2,
+            displayOrderNumber,
             string.IsNullOrWhiteSpace(tracking) ? (pdf.Length == 0 ? "未申请" : "电子面单") : tracking,
             LocalizeShipmentStatus(statusCode),
             statusCode,
@@ -149,7 +149,7 @@ public sealed class SupplierWaybillService : IOrderService
 
         return new ElectronicWaybill(
             order.Id,
-            orderNumber2,
+            displayOrderNumber,
             printHistory.TrackingNumber,
             fileName,
             pdf,
@@ -310,8 +310,7 @@ public sealed class SupplierWaybillService : IOrderService
             }
             if (!response.IsSuccessStatusCode || result is null || result.Code != 0)
                 throw new SupplierAuthException(LocalizeMessage(response.StatusCode, result?.Message), response.StatusCode);
-            var data = result.Data ?? throw new SupplierAuthException("后台没有返回货架柜数据。");
-            return data;
+            return result.Data ?? throw new SupplierAuthException("后台没有返回货架柜数据。");
         }
     }
 
