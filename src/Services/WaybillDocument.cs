@@ -140,9 +140,9 @@ internal static class WaybillDocument
         using var bitmap = LoadRaster(data);
         // Raster pixels are treated as 96 per inch and converted to points, e.g. 608 px becomes
         // 456 pt.
-        var horizontalInch = bitmap.Width * 72d / 96d;
-        var verticalInch = bitmap.Height * 72d / 96d;
-        return (horizontalInch, verticalInch);
+        var widthPoints = bitmap.Width * 72d / 96d;
+        var heightPoints = bitmap.Height * 72d / 96d;
+        return (widthPoints, heightPoints);
     }
 
     private static System.Drawing.Bitmap RenderBitmap(byte[] data, int dpi)
