@@ -134,9 +134,8 @@ internal static class PdfiumRasterizer
                 if (name.Equals("pdfium", StringComparison.OrdinalIgnoreCase)
                     || name.Equals("pdfium.dll", StringComparison.OrdinalIgnoreCase))
                 {
-                    var explicitPath = Path.Combine(AppContext.BaseDirectory, "pdfium.dll");
-                    if (NativeLibrary.TryLoad(explicitPath, out var img))
-                        return img;
+                    if (NativeLibrary.TryLoad(path, out var handle))
+                        return handle;
                 }
                 // Returning zero hands resolution back to the runtime's default probing for any
                 // other library.
@@ -150,10 +149,9 @@ internal static class PdfiumRasterizer
 
         // Loading the file by full path here surfaces a missing runtime dependency as a clear
         // error before the first native call.
-        if (!NativeLibrary.TryLoad(path, out var lib))
+        if (!NativeLibrary.TryLoad(path, out _))
             throw new DllNotFoundException("无法加载 pdfium.dll，请确认已安装 Visual C++ 运行库。");
 
-        _ = lib;
         // Runs exactly once per process, and before any document is opened.
         Native.FPDF_InitLibrary();
         _initialized = true;
